@@ -30,6 +30,8 @@ namespace Torritix.TechHub.Plugins.Tests
 
         private readonly List<ProgressUpdate> _updates = new List<ProgressUpdate>();
 
+        private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
+
         [Fact]
         public void GetItemIdsGivesTheActiveEndpointsPrefixed()
         {
@@ -131,6 +133,16 @@ namespace Torritix.TechHub.Plugins.Tests
             Assert.True(_updates.Last().IsDiagnosticCompleted);
         }
 
+        [Fact]
+        public async Task CancellingWhileTheUiEngineHasNoStatusEndsTheDeviceWithException()
+        {
+            _cancellation.CancelAfter(TimeSpan.FromSeconds(1));
+
+            var results = await RunAsync(new List<string> { Microphone }, AudioDiagnosticType.Input, DiagConsumerEnum.TechHub, new AnsweringUiEngine(string.Empty)).WaitAsync(TimeSpan.FromSeconds(10));
+
+            Assert.Equal("Exception", Assert.Single(results).Data.OverallResult.ResultString);
+        }
+
         /// <summary>
         /// Calls the method marked [DiagnosticMethod], as the agent does.
         /// </summary>
@@ -146,7 +158,7 @@ namespace Torritix.TechHub.Plugins.Tests
             };
             MethodInfo method = typeof(AudioInputOutputDiagnostic).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .Single(m => m.GetCustomAttribute<DiagnosticMethodAttribute>() != null);
-            return await (Task<List<DiagnosticsDatatypeItem<AudioDiagnosticResult>>>)method.Invoke(_plugin, new object[] { itemIds, arguments, new ListProgress(_updates), CancellationToken.None });
+            return await (Task<List<DiagnosticsDatatypeItem<AudioDiagnosticResult>>>)method.Invoke(_plugin, new object[] { itemIds, arguments, new ListProgress(_updates), _cancellation.Token });
         }
 
         private class ListProgress : IProgress<ProgressUpdate>

@@ -356,10 +356,8 @@ namespace Torritix.TechHub.Plugins
                             // After filtering the subtests report the ones that are not supported.
                             foreach (var subTestInfo in arguments.SubTests)
                             {
-                                // This check compares keys case-sensitively, unlike the filter
-                                // above. A requested key that differs only in case can therefore
-                                // be both run and reported as NotSupported.
-                                if (!subTests.Where(s => s.DiagTestKey == subTestInfo.Key).Any())
+                                // Keys are compared ignoring case, as in the filter above.
+                                if (!subTests.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)).Any())
                                 {
                                     string noResult = "NotSupported";
                                     // A NotSupported entry counts toward subTestResults, so it
@@ -396,12 +394,10 @@ namespace Torritix.TechHub.Plugins
                             _log.Debug($"{nameof(AudioInputOutputDiagnostic)}:{ progressData.TestKey } REKey : {progressData.REKey}");
                             string testStatus = string.Empty;
                             // Polls once a second until the UI reports a non-empty status. There
-                            // is no timeout, and the cancellation token is not passed to
-                            // Task.Delay, so this loop ends only when the UI returns a status or a
-                            // call throws.
+                            // is no timeout; cancelling the token ends the wait with an exception.
                             while (testStatus == string.Empty)
                             {
-                                await Task.Delay(TimeSpan.FromSeconds(1));
+                                await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
                                 testStatus = await _uiEngineInterfaceProxy.GetTestStatus();
                             }
                             progressData.Result = GetMappedResultType(testStatus);
@@ -452,7 +448,7 @@ namespace Torritix.TechHub.Plugins
                         // filter removed everything, progress jumps to this device's share. For
                         // example, device 1 of 3 gives (int)33.3 = 33, and the device is reported
                         // as NotApplicable and complete.
-                        lastOverallProgressReported = (int)(deviceIndex * 1.0 / totalDeviceCount * 100.0);
+                        progressData.OverallProgress = lastOverallProgressReported = (int)(deviceIndex * 1.0 / totalDeviceCount * 100.0);
                         progressData.IsDiagnosticCompleted = true;
                         progress?.Report(progressData.Clone());
                         (result.OverallResult.ResultString, result.OverallResult.Result) = EvaluateOverallResult(new List<string> { progressData.ResultKey });
