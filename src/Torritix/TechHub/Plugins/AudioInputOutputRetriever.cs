@@ -70,32 +70,32 @@ namespace Torritix.TechHub.Plugins
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var AudioInputOutputInfoRetriever = GetAllAudioInputOutputData();
+                var audioInputOutputDataExList = GetAllAudioInputOutputData();
 
                 // Return empty data if uninitialized
-                if (AudioInputOutputInfoRetriever == null || AudioInputOutputInfoRetriever.Count == 0)
+                if (audioInputOutputDataExList == null || audioInputOutputDataExList.Count == 0)
                 {
                     return new List<CommodityDataCommonFormat>();
                 }
 
-                List<CommodityDataCommonFormat> dataCommonFormats = new List<CommodityDataCommonFormat>(AudioInputOutputInfoRetriever.Count);
+                List<CommodityDataCommonFormat> dataCommonFormats = new List<CommodityDataCommonFormat>(audioInputOutputDataExList.Count);
 
-                foreach (var degInfo in AudioInputOutputInfoRetriever)
+                foreach (var audioInputOutputData in audioInputOutputDataExList)
                 {
                     CommodityType commodityType = CommodityType.AudioHeadphone;
 
                     // Checked against the full item id, which contains the endpoint id; the
                     // microphone pattern is tested first, and anything matching neither pattern
                     // stays AudioHeadphone.
-                    if (degInfo.ItemId.ToString().Contains("0.0.1.00000000"))
+                    if (audioInputOutputData.ItemId.ToString().Contains("0.0.1.00000000"))
                     {
                         commodityType = CommodityType.AudioMic;
                     }
-                    else if (degInfo.ItemId.ToString().Contains("0.0.0.00000000"))
+                    else if (audioInputOutputData.ItemId.ToString().Contains("0.0.0.00000000"))
                     {
                         commodityType = CommodityType.AudioSoundCard;
                     }
-                    var dataCommonFormat = CommodityDataCommonFormat.GetCommonType<AudioDeviceInfo>(new AudioDiagnosticResult().Metadata, degInfo.Info, degInfo.ItemId.ToString(), degInfo.IsTestable, commodityType);
+                    var dataCommonFormat = CommodityDataCommonFormat.GetCommonType<AudioDeviceInfo>(new AudioDiagnosticResult().Metadata, audioInputOutputData.Info, audioInputOutputData.ItemId.ToString(), audioInputOutputData.IsTestable, commodityType);
 
                     dataCommonFormats.Add(dataCommonFormat);
                 }
