@@ -177,10 +177,10 @@ namespace Torritix.TechHub.Plugins
             // looks IDs up in that map. The filter uses the device-type marker, so an Invalid type
             // gives an empty marker and every ID matches.
             List<string> validItemIds = GetItemIds(diagDatatypeId).Where(id => id.Contains(diagDeviceType, StringComparison.OrdinalIgnoreCase)).ToList();
-            var getStatus = GetDeviceStatus(validItemIds, itemIDs, progress, GetTestName(diagnosticType), GetTestKey(diagnosticType), arguments.AppProcessId);
+            var deviceStatuses = GetDeviceStatus(validItemIds, itemIDs, progress, GetTestName(diagnosticType), GetTestKey(diagnosticType), arguments.AppProcessId);
 
             //Our controller sanitizes the itemIDs, so if no item IDs are available then it must be empty array or null
-            if (!getStatus.Any())
+            if (!deviceStatuses.Any())
             {
                 return new List<DiagnosticsDatatypeItem<AudioDiagnosticResult>>();
             }
@@ -188,10 +188,10 @@ namespace Torritix.TechHub.Plugins
             var results = new List<DiagnosticsDatatypeItem<AudioDiagnosticResult>>();
 
             int deviceIndex = 1;
-            int totalDeviceCount = getStatus.Count();
+            int totalDeviceCount = deviceStatuses.Count();
             _uiEngineInterfaceProxy = arguments.UiEngineInterfaceProxy;
 
-            foreach (var device in getStatus)
+            foreach (var device in deviceStatuses)
             {
                 // This is the cumulative share after this device. For example, device 2 of 3 gives
                 // (int)66.67 = 66. It is used only for devices that are not adequate.
