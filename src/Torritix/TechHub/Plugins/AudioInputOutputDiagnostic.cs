@@ -24,7 +24,7 @@ namespace Torritix.TechHub.Plugins
     /// <summary>
     /// AudioInputOutputDiagnostic
     /// </summary>
-    [Plugin("{33a0e232-e2f9-47ad-9c3d-d2dedb88b393}", "Audio Input Output Diagnostics Plugin", Version = "1.0.0.0", Description = "Run the audio input and output devices' diagnostic")]
+    [Plugin(Id, Name, Version = Version, Description = Description)]
     public class AudioInputOutputDiagnostic : BaseDiagnosticPlugin
     {
         private const string Id = "{33a0e232-e2f9-47ad-9c3d-d2dedb88b393}";

@@ -107,7 +107,7 @@ namespace Torritix.TechHub.Plugins
 
             catch (Exception exc)
             {
-                _log.Error("Failure during the collection of AudioInputOutput information.").Debug(exc, nameof(CollectData));
+                _log.Error(AudioInputOutputDiagnostic.CollectErrorMessage).Debug(exc, nameof(CollectData));
                 return new List<CommodityDataCommonFormat>();
             }
 
@@ -141,7 +141,7 @@ namespace Torritix.TechHub.Plugins
 
                 if (audioInputOutputData == null)
                 {
-                    _log.Error("Failure during the Audio diagnostic").Debug("GetAllAudioInputOutputData: Fail to get this product " + audioInputOutputInfo.DeviceId + " info, skip to next.");
+                    _log.Error(AudioInputOutputDiagnostic.ErrorMessage).Debug("GetAllAudioInputOutputData: Fail to get this product " + audioInputOutputInfo.DeviceId + " info, skip to next.");
                     continue;
                 }
 
@@ -204,7 +204,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception exc)
             {
-                _log.Error("Failure during the Audio diagnostic").Debug(exc);
+                _log.Error(AudioInputOutputDiagnostic.ErrorMessage).Debug(exc);
                 return null;
             }
         }
